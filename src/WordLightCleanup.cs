@@ -103,7 +103,7 @@ namespace WordLightCleanup {
                                 }
                                 else {
                                     var pSIapp = new ProcessStartInfo {
-                                        FileName = "rundll32.exe ",
+                                        FileName = "rundll32.exe",
                                         Arguments = sUninstallString.Replace("rundll32.exe ", ""),
                                         UseShellExecute = false
                                     };
