@@ -189,6 +189,14 @@ public class CleanupTests : IDisposable {
     }
 
     [Fact]
+    public void V4AppUninstallsThroughRundll32() {
+        const string arguments = "dfshim.dll,ShArpMaintain WordLight.application, Culture=neutral, PublicKeyToken=abc, processorArchitecture=msil";
+        Key(Windows + "Uninstall\\WordLight", "DisplayName=WordLight", "DisplayVersion=4.0.2", "UninstallString=rundll32.exe " + arguments);
+        Assert.Contains("rundll32.exe " + arguments + "\n", Cleanup("Yes", "WordLight cleanup successful..."));
+        Assert.Contains("Uninstalling v4+ Windows app", File.ReadAllText(Log));
+    }
+
+    [Fact]
     public void UnwritableLogIsReportedAndTheCleanupGoesOn() {
         Directory.CreateDirectory(Log);
         Folder("WordLight");
