@@ -80,7 +80,7 @@ namespace WordLightCleanup {
         }
 
         private static void DoItAll() {
-            string sApp, sApp_Local;
+            string sApp;
             try {
                 MessageLog("Uninstalling Windows app...");
                 string test = "Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall";
@@ -294,7 +294,7 @@ namespace WordLightCleanup {
                     sInner = exerr.InnerException.ToString();
                 }
                 sLogLine = "Some files were locked - please restart your computer and rerun this cleanup" + exerr.Message +
-                    "\r\n\nError detail:" + sInner; ;
+                    "\r\n\nError detail:" + sInner;
                 MessageShow(sLogLine, "Unable to complete cleanup...");
                 MessageLog(sLogLine);
                 CleanupIssue = true;
