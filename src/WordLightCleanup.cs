@@ -83,11 +83,11 @@ namespace WordLightCleanup {
             string sApp;
             try {
                 MessageLog("Uninstalling Windows app...");
-                string test = "Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall";
-                Microsoft.Win32.RegistryKey regFiles = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(test);
-                if (regFiles != null) {
-                    foreach (string sKey in regFiles.GetSubKeyNames()) {
-                        Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(test + "\\" + sKey);
+                string sUninstallKey = "Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall";
+                Microsoft.Win32.RegistryKey regUninstall = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(sUninstallKey);
+                if (regUninstall != null) {
+                    foreach (string sKey in regUninstall.GetSubKeyNames()) {
+                        Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(sUninstallKey + "\\" + sKey);
                         if (key.GetValue("DisplayName") != null && key.GetValue("DisplayName").ToString().Contains("WordLight")) {
                             string sUninstallString = key.GetValue("UninstallString").ToString();
                             string sVersion = key.GetValue("DisplayVersion").ToString();
@@ -98,7 +98,7 @@ namespace WordLightCleanup {
                                         FileName = sUninstallString.Substring(0, sUninstallString.IndexOf(" --uninstall")),
                                         Arguments = "--uninstall -s"
                                     };
-                                    MessageLog("Uninstalling pre v4 Windows app: " + regFiles.Name + "; " + pSIapp.FileName);
+                                    MessageLog("Uninstalling pre v4 Windows app: " + regUninstall.Name + "; " + pSIapp.FileName);
                                     Process.Start(pSIapp).WaitForExit();
                                 }
                                 else {
@@ -107,7 +107,7 @@ namespace WordLightCleanup {
                                         Arguments = sUninstallString.Replace("rundll32.exe ", ""),
                                         UseShellExecute = false
                                     };
-                                    MessageLog("Uninstalling v4+ Windows app " + regFiles.Name + "; " + pSIapp.FileName);
+                                    MessageLog("Uninstalling v4+ Windows app " + regUninstall.Name + "; " + pSIapp.FileName);
                                     Process.Start(pSIapp).WaitForExit();
                                 }
                             }
