@@ -312,26 +312,26 @@ namespace WordLightCleanup {
         }
 
         // Clear registry entries that were created when the app was started (if possible)...
-        private static void ClearRegistry(string Hive, string RegValue) {
+        private static void ClearRegistry(string Hive, string SubKey) {
             if (Hive == "CR") {
-                using (Microsoft.Win32.RegistryKey regKey = Microsoft.Win32.Registry.ClassesRoot.OpenSubKey(RegValue, true)) {
+                using (Microsoft.Win32.RegistryKey regKey = Microsoft.Win32.Registry.ClassesRoot.OpenSubKey(SubKey, true)) {
                     if (regKey != null) {
-                        foreach (string key in regKey.GetValueNames()) {
-                            if (key.Contains("WordLight")) {
-                                MessageLog("Removing " + Hive + " key: " + key);
-                                regKey.DeleteValue(key);
+                        foreach (string sValueName in regKey.GetValueNames()) {
+                            if (sValueName.Contains("WordLight")) {
+                                MessageLog("Removing " + Hive + " key: " + sValueName);
+                                regKey.DeleteValue(sValueName);
                             }
                         }
                     }
                 }
             }
             else if (Hive == "CU") {
-                using (Microsoft.Win32.RegistryKey regKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(RegValue, true)) {
+                using (Microsoft.Win32.RegistryKey regKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(SubKey, true)) {
                     if (regKey != null) {
-                        foreach (string key in regKey.GetValueNames()) {
-                            if (key.Contains("WordLight")) {
-                                MessageLog("Removing " + Hive + " key: " + key);
-                                regKey.DeleteValue(key);
+                        foreach (string sValueName in regKey.GetValueNames()) {
+                            if (sValueName.Contains("WordLight")) {
+                                MessageLog("Removing " + Hive + " key: " + sValueName);
+                                regKey.DeleteValue(sValueName);
                             }
                         }
                     }
