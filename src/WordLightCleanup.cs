@@ -179,9 +179,9 @@ namespace WordLightCleanup {
 
             string[] formats = ".flac .mp3 .wav .wma .avi .flv .mkv .mov .mp4 .mpeg .ogg .wmv .webm".Split();
             foreach (string format in formats) {
-                using (Microsoft.Win32.RegistryKey openSubKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Explorer\\FileExts\\" + format + "\\OpenWithProgids", true)) {
+                using (Microsoft.Win32.RegistryKey regProgids = Microsoft.Win32.Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Explorer\\FileExts\\" + format + "\\OpenWithProgids", true)) {
                     try {
-                        openSubKey.DeleteValue("WordLight_audiovideo");
+                        regProgids.DeleteValue("WordLight_audiovideo");
                     }
                     catch {
                         // Don't worry if this doesn't work...
